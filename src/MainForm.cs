@@ -197,7 +197,9 @@ namespace SmartCentral.Desktop
                 !string.Equals(u.Host, _startUri.Host, StringComparison.OrdinalIgnoreCase))
             {
                 e.Handled = true;
-                Process.Start(new ProcessStartInfo(u.AbsoluteUri) { UseShellExecute = true });
+                try { Process.Start(new ProcessStartInfo(u.AbsoluteUri) { UseShellExecute = true }); }
+                // Mono 6.8 (Linux) ne passe pas l'adresse à xdg-open : on l'appelle nous-mêmes.
+                catch (System.ComponentModel.Win32Exception) { Process.Start("xdg-open", u.AbsoluteUri); }
                 return;
             }
             if (e.WindowFeatures.HasSize || e.WindowFeatures.HasPosition)
