@@ -15,7 +15,6 @@ namespace Microsoft.Web.WebView2.WinForms
         public WebView2()
         {
             BackColor = Color.White;
-            SetStyle(ControlStyles.Selectable, true);
             Controls.Add(_page);
         }
 
