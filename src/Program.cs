@@ -1,7 +1,9 @@
-using System.Diagnostics;
 using System;
+using System.Collections.Generic;
 using System.Configuration;
+using System.Diagnostics;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -11,13 +13,13 @@ namespace SmartCentral.Desktop
     {
         private const int SW_RESTORE = 9;
 
-        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        [DllImport("user32.dll")]
         private static extern bool SetForegroundWindow(IntPtr hWnd);
-        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        [DllImport("user32.dll")]
         private static extern bool ShowWindow(IntPtr hWnd, int nCmdShow);
-        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        [DllImport("user32.dll")]
         private static extern bool IsIconic(IntPtr hWnd);
-        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        [DllImport("user32.dll")]
         private static extern bool IsWindowVisible(IntPtr hWnd);
 
         [STAThread]
@@ -126,7 +128,7 @@ namespace SmartCentral.Desktop
         // Emplacements possibles du .env : celui désigné par EnvFile (App.config) puis,
         // en remontant depuis le programme, jusqu'à six niveaux, là où le
         // programme se trouve à côté du site, puis le chemin de repli codé en dur.
-        private static System.Collections.Generic.IEnumerable<string> EnvCandidates()
+        private static IEnumerable<string> EnvCandidates()
         {
             string explicitFile = ConfigurationManager.AppSettings["EnvFile"];
             if (!string.IsNullOrWhiteSpace(explicitFile)) yield return explicitFile.Trim();
