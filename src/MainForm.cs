@@ -3,10 +3,10 @@ using System.Drawing;
 using System.IO;
 using System.Threading.Tasks;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.Net;
 using System.Windows.Forms;
-using System.Runtime.InteropServices;
 using System.Text;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
@@ -199,7 +199,7 @@ namespace SmartCentral.Desktop
                 e.Handled = true;
                 try { Process.Start(new ProcessStartInfo(u.AbsoluteUri) { UseShellExecute = true }); }
                 // Mono 6.8 (Linux) ne passe pas l'adresse à xdg-open : on l'appelle nous-mêmes.
-                catch (System.ComponentModel.Win32Exception) { Process.Start("xdg-open", u.AbsoluteUri); }
+                catch (Win32Exception) { Process.Start("xdg-open", u.AbsoluteUri); }
                 return;
             }
             if (e.WindowFeatures.HasSize || e.WindowFeatures.HasPosition)
@@ -292,7 +292,7 @@ namespace SmartCentral.Desktop
                 dlg.Location = new Point(
                     area.Left + (area.Width - dlg.Width) / 2,
                     area.Top + (area.Height - dlg.Height) / 2);
-                bool quit = dlg.ShowDialog(backdrop.Visible ? (IWin32Window)backdrop : this) == DialogResult.Yes;
+                bool quit = dlg.ShowDialog(backdrop.Visible ? backdrop : this) == DialogResult.Yes;
                 backdrop.Close();
                 return quit;
             }
